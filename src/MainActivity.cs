@@ -641,3 +641,20 @@ public class MainActivity : AndroidX.AppCompat.App.AppCompatActivity
         return base.OnKeyLongPress(keyCode, e);
     }
 }
+
+public enum ActivityState
+{
+    Created,
+    Started,
+    Resumed,
+    Paused,
+    Stopped,
+    Destroyed,
+}
+
+public static class App
+{
+    public static Java.IO.File _file;
+    public static Java.IO.File _dir;
+    public static Bitmap bitmap;
+}
