@@ -491,7 +491,7 @@ namespace Android.Webkit
 
 	public class WebChromeClient : Java.Lang.Object
 	{
-		public interface ICustomViewCallback { void OnCustomViewHidden(); }
+		public interface ICustomViewCallback { }
 
 		public class FileChooserParams : Java.Lang.Object
 		{

@@ -40,6 +40,8 @@ public class AppTests : IDisposable
 	{
 		Start();
 		Assert.Equal("page: " + server.Url + "?isapp=android&cversion=1.0&cbuild=1", Device.Log[^1]);
+		Device.Pull();
+		Assert.EndsWith("&pushtoken=" + Device.Token, Url);
 
 		Device.Reset();
 		Constants.MainUrl = server.Url.TrimEnd('/');
