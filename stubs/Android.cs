@@ -40,7 +40,7 @@ namespace Android.App
 		internal (Result Code, Intent Data) Outcome;
 		public Intent Intent { get; set; }
 		public Window Window { get; } = new();
-		public bool IsFinishing { get; private set; }
+		internal bool IsFinishing;
 		protected internal virtual void OnCreate(OS.Bundle savedInstanceState) { }
 		protected internal virtual void OnStart() { }
 		protected internal virtual void OnRestart() { }
@@ -155,7 +155,7 @@ namespace Android.App
 		}
 	}
 
-	public enum DownloadVisibility { Visible = 0, VisibleNotifyCompleted = 1 }
+	public enum DownloadVisibility { VisibleNotifyCompleted = 1 }
 
 	public class DownloadManager : Java.Lang.Object
 	{
@@ -276,7 +276,7 @@ namespace Android.Content
 namespace Android.Content.PM
 {
 	[Flags] public enum ConfigChanges { Orientation = 128, ScreenSize = 1024 }
-	public enum LaunchMode { Multiple = 0, SingleTop = 1 }
+	public enum LaunchMode { SingleTop = 1 }
 	public enum Permission { Denied = -1, Granted = 0 }
 }
 

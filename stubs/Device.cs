@@ -22,7 +22,7 @@ public static class Device
 	public static readonly string Storage = Directory.CreateTempSubdirectory("device").FullName;
 	public static readonly string Token = Guid.NewGuid().ToString("N");
 	public static readonly List<string> Log = new();
-	public static readonly List<Activity> Activities = new();
+	internal static readonly List<Activity> Activities = new();
 	public static readonly Dictionary<int, Notification> Notifications = new();
 	public static bool Biometrics = true, KeyboardOpen;
 	internal static readonly HttpClient Http = new(new HttpClientHandler { UseCookies = false });
