@@ -16,7 +16,7 @@ public static class Helper
     {
         var token = Preferences.Get("pushtoken", null);
         if (string.IsNullOrWhiteSpace(token) || !url.StartsWith("http") || url.Contains("pushtoken=")) { return url; }
-        if (!force && !Constants.AppUrls.Any(s => Android.Net.Uri.Parse(url).Host.ToLower().Contains(s))) { return url; }
+        if (!force && !Constants.AppUrls.Any(s => Android.Net.Uri.Parse(url).Host.ToLower().EndsWith(s))) { return url; }
         return url + (url.Contains('?') ? "&" : "?") + "pushtoken=" + Uri.EscapeDataString(token);
     }
 }

@@ -49,7 +49,7 @@ public class LorritiaWebViewClient : WebViewClient
     // Links to hosts outside the app open in the phone's browser.
     public override bool ShouldOverrideUrlLoading(WebView view, IWebResourceRequest request)
     {
-        if (Constants.AppUrls.Any(s => (request.Url.Host ?? "").ToLower().Contains(s))) { return false; }
+        if (Constants.AppUrls.Any(s => (request.Url.Host ?? "").ToLower().EndsWith(s))) { return false; }
         activity.LoadUrlInExternalApp(request.Url.ToString());
         return true;
     }

@@ -59,6 +59,7 @@ public class MainActivity : AndroidX.AppCompat.App.AppCompatActivity
 
     private ActivityState currentState = ActivityState.Started;
     protected BroadcastReceiver onDownloadComplete = new DownloadBroadcastReceiver();
+    private bool onDownloadCompleteRegistered;
 
     public bool IsPlayServicesAvailable()
     {
@@ -141,7 +142,7 @@ public class MainActivity : AndroidX.AppCompat.App.AppCompatActivity
         // get url from prefs
         var defaulturl = Helper.GetUrlToLoad(true) + "&cversion=" + cversion + "&cbuild=" + cbuild;
         var openurl = this.Intent.GetStringExtra("rawopenurl") ?? defaulturl;
-        if (openurl.StartsWith("http") && !Constants.AppUrls.Any(s => Android.Net.Uri.Parse(openurl).Host.ToLower().Contains(s)))
+        if (openurl.StartsWith("http") && !Constants.AppUrls.Any(s => Android.Net.Uri.Parse(openurl).Host.ToLower().EndsWith(s)))
         {
             InitialLoad(defaulturl, savedInstanceState);
             LoadUrlInExternalApp(openurl);
@@ -186,6 +187,7 @@ public class MainActivity : AndroidX.AppCompat.App.AppCompatActivity
             RegisterReceiver(onDownloadComplete, new IntentFilter(DownloadManager.ActionDownloadComplete), ReceiverFlags.Exported);
         }
         else { RegisterReceiver(onDownloadComplete, new IntentFilter(DownloadManager.ActionDownloadComplete)); }
+        onDownloadCompleteRegistered = true;
     }
 
     protected override void OnRestart()
@@ -318,7 +320,7 @@ public class MainActivity : AndroidX.AppCompat.App.AppCompatActivity
                             if (!string.IsNullOrWhiteSpace(txt))
                             {
                                 string filename = "";
-                                var textStreamContent = new ByteArrayContent(System.Text.Encoding.ASCII.GetBytes(txt));
+                                var textStreamContent = new ByteArrayContent(System.Text.Encoding.UTF8.GetBytes(txt));
                                 textStreamContent.Headers.Add("Content-Type", "text/plain");
                                 var postresponse = await client.PostAsync($"{url}/api/appsendto/{guid}/{i}/{itemCount}?filename={filename}", textStreamContent);
                                 await postresponse.Content.ReadAsStringAsync();
@@ -359,7 +361,7 @@ public class MainActivity : AndroidX.AppCompat.App.AppCompatActivity
 
     protected override void OnDestroy()
     {
-        UnregisterReceiver(onDownloadComplete);
+        if (onDownloadCompleteRegistered) { UnregisterReceiver(onDownloadComplete); }
         base.OnDestroy();
         currentState = ActivityState.Destroyed;
         BiometricInProgress = false;
@@ -374,7 +376,7 @@ public class MainActivity : AndroidX.AppCompat.App.AppCompatActivity
         {
             if (!openurl.StartsWith("http", StringComparison.InvariantCultureIgnoreCase)) { openurl = Helper.GetUrlToLoad(false) + openurl.TrimStart('/'); }
 
-            if (openurl.StartsWith("http") && !Constants.AppUrls.Any(s => Android.Net.Uri.Parse(openurl).Host.ToLower().Contains(s)))
+            if (openurl.StartsWith("http") && !Constants.AppUrls.Any(s => Android.Net.Uri.Parse(openurl).Host.ToLower().EndsWith(s)))
             {
                 LoadUrlInExternalApp(openurl);
             }

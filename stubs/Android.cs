@@ -205,7 +205,7 @@ namespace Android.Content
 		public void StartActivity(Intent intent) => Device.Start(intent, null, 0);
 		public Intent RegisterReceiver(BroadcastReceiver receiver, IntentFilter filter) { Device.Receivers.Add((receiver, filter, this)); return null; }
 		public Intent RegisterReceiver(BroadcastReceiver receiver, IntentFilter filter, ReceiverFlags flags) => RegisterReceiver(receiver, filter);
-		public void UnregisterReceiver(BroadcastReceiver receiver) => Device.Receivers.RemoveAll(r => r.Receiver == receiver);
+		public void UnregisterReceiver(BroadcastReceiver receiver) { if (Device.Receivers.RemoveAll(r => r.Receiver == receiver) == 0) { throw new ArgumentException("Receiver not registered"); } }
 	}
 
 	[Flags] public enum ReceiverFlags { Exported = 2 }

@@ -71,7 +71,7 @@ public static class Device
 		Activities.Add(activity);
 		Print("activity started: " + intent.Component.Name);
 		activity.OnCreate(savedInstanceState);
-		if (activity.IsFinishing) { return; }
+		if (activity.IsFinishing) { activity.OnDestroy(); return; }
 		activity.OnStart();
 		if (savedInstanceState != null) { activity.OnRestoreInstanceState(savedInstanceState); }
 		activity.OnResume();

@@ -38,7 +38,8 @@ public class AppTests : IDisposable
 	[Fact]
 	public void Start_OpensTenantWithVersion_WrongConfigFinishes()
 	{
-		Start();
+		Start(App().PutExtra("rawopenurl", "https://127.0.0.1.example.org/"));
+		Assert.Contains("browser: https://127.0.0.1.example.org/", Device.Log);
 		Assert.Equal("page: " + server.Url + "?isapp=android&cversion=1.0&cbuild=1", Device.Log[^1]);
 		Device.Pull();
 		Assert.EndsWith("&pushtoken=" + Device.Token, Url);
@@ -53,9 +54,9 @@ public class AppTests : IDisposable
 	public void Links_OutsideHostInBrowser_AppHostInWebView()
 	{
 		Start();
-		Device.FollowLink("https://example.org/info");
+		Device.FollowLink("https://127.0.0.1.example.org/info");
 		Device.FollowLink("/next");
-		Assert.Contains("browser: https://example.org/info", Device.Log);
+		Assert.Contains("browser: https://127.0.0.1.example.org/info", Device.Log);
 		Assert.Equal(server.Url + "next", Url);
 	}
 
@@ -96,9 +97,9 @@ public class AppTests : IDisposable
 		Device.TapNotification(id);
 		Assert.Equal(server.Url + "invoices/7?pushtoken=" + Device.Token, Url);
 
-		Device.Push(new Data { ["openurl"] = "https://example.org/news" });
+		Device.Push(new Data { ["openurl"] = "https://127.0.0.1.example.org/news" });
 		Device.TapNotification(Device.Notifications.Keys.Single());
-		Assert.Equal("browser: https://example.org/news", Device.Log[^1]);
+		Assert.Equal("browser: https://127.0.0.1.example.org/news", Device.Log[^1]);
 	}
 
 	[Fact]
@@ -129,10 +130,10 @@ public class AppTests : IDisposable
 		Assert.True(Posted(p => p.Url == $"/api/appsendto/{guid}/0/2?filename=notes.txt" && p.Type == "text/plain" && p.Body == "notes.txt" && p.Cookie == "session=s1"));
 		Assert.True(Posted(p => p.Url == $"/api/appsendto/{guid}/1/2?filename=photo.png" && p.Type == "image/png"));
 
-		var text = App(Intent.ActionSend).SetType("text/plain").PutExtra(Intent.ExtraText, "just text");
+		var text = App(Intent.ActionSend).SetType("text/plain").PutExtra(Intent.ExtraText, "just tëxt");
 		text.ClipData = new ClipData(new ClipData.Item(null));
 		Start(text);
-		Assert.True(Posted(p => p.Body == "just text" && p.Type == "text/plain" && p.Url.EndsWith("/0/1?filename=")));
+		Assert.True(Posted(p => p.Body == "just tëxt" && p.Type == "text/plain" && p.Url.EndsWith("/0/1?filename=")));
 	}
 
 	[Fact]
@@ -272,7 +273,7 @@ public class AppTests : IDisposable
 		string Merge(string url, bool force = false) => Helper.MergeUrlWithToken(null, url, force);
 		Assert.Equal("https://t.lorritia.net/", Merge("https://t.lorritia.net/", true));
 		Preferences.Set("pushtoken", "tok");
-		Assert.Equal(["https://t.lorritia.net/?a=1&pushtoken=tok", "https://t.lorritia.net/?pushtoken=old", "https://example.org/", "https://example.org/?pushtoken=tok"],
-			[Merge("https://t.lorritia.net/?a=1"), Merge("https://t.lorritia.net/?pushtoken=old"), Merge("https://example.org/"), Merge("https://example.org/", true)]);
+		Assert.Equal(["https://t.lorritia.net/?a=1&pushtoken=tok", "https://t.lorritia.net/?pushtoken=old", "https://t.lorritia.net.example.org/", "https://example.org/?pushtoken=tok"],
+			[Merge("https://t.lorritia.net/?a=1"), Merge("https://t.lorritia.net/?pushtoken=old"), Merge("https://t.lorritia.net.example.org/"), Merge("https://example.org/", true)]);
 	}
 }
