@@ -247,8 +247,6 @@ public class MainActivity : AndroidX.AppCompat.App.AppCompatActivity
             var authResult = await CrossFingerprint.Current.AuthenticateAsync(c);
             BiometricInProgress = false;
             LastResume = DateTime.Now;
-            var authResultStatus = authResult.Status;
-            var ErrorMessage = authResult.ErrorMessage;
             if (authResult.Authenticated)
             {
                 web_view.Visibility = ViewStates.Visible;
@@ -398,8 +396,7 @@ public class MainActivity : AndroidX.AppCompat.App.AppCompatActivity
             {
                 if (mUploadMessage != null)
                 {
-                    Java.Lang.Object nullJavaObj = null;
-                    mUploadMessage.OnReceiveValue(nullJavaObj);
+                    mUploadMessage.OnReceiveValue(null);
                     mUploadMessage = null;
                 }
 
@@ -434,7 +431,7 @@ public class MainActivity : AndroidX.AppCompat.App.AppCompatActivity
 
         if (savedInstanceState == null) { LoadUrl(urlToLoad); }
 
-        web_view.Download += new System.EventHandler<Android.Webkit.DownloadEventArgs>(Web_view_Download);
+        web_view.Download += Web_view_Download;
 
         if (Build.VERSION.SdkInt >= BuildVersionCodes.Lollipop) { CookieManager.Instance.SetAcceptThirdPartyCookies(web_view, true); }
         else { CookieManager.Instance.SetAcceptCookie(true); }
@@ -520,7 +517,7 @@ public class MainActivity : AndroidX.AppCompat.App.AppCompatActivity
 
     protected override void OnActivityResult(int requestCode, Result resultCode, Intent data)
     {
-        if (MainActivity.REQUESTCODE_FileChooser == requestCode && (int)resultCode == -1)
+        if (MainActivity.REQUESTCODE_FileChooser == requestCode && resultCode == Result.Ok)
         {
             if (mUploadMessage == null) mUploadMessage = mUploadMessage9;
             if (mUploadMessage != null)
@@ -534,30 +531,27 @@ public class MainActivity : AndroidX.AppCompat.App.AppCompatActivity
                         if (downitem.Uri != null) { uriilst.Add(downitem.Uri); }
                     }
                     var uris = uriilst.ToArray();
-                    Java.Lang.Object selected = (Java.Lang.Object)uris;
-                    mUploadMessage.OnReceiveValue(selected);
+                    mUploadMessage.OnReceiveValue((Java.Lang.Object)uris);
                     mUploadMessage = null;
                     mCameraPhotoPath = null;
                 }
 
                 else if (data?.Data != null)
                 {
-                    Java.Lang.Object selected = (Java.Lang.Object)WebChromeClient.FileChooserParams.ParseResult((int)resultCode, data);
-                    mUploadMessage.OnReceiveValue(selected);
+                    mUploadMessage.OnReceiveValue((Java.Lang.Object)WebChromeClient.FileChooserParams.ParseResult((int)resultCode, data));
                     mUploadMessage = null;
                 }
 
                 else if (mCameraPhotoPath != null)
                 {
                     var uris = new Android.Net.Uri[] { mCameraPhotoPath };
-                    Java.Lang.Object selected = (Java.Lang.Object)uris;
-                    mUploadMessage.OnReceiveValue(selected);
+                    mUploadMessage.OnReceiveValue((Java.Lang.Object)uris);
                     mUploadMessage = null;
                     mCameraPhotoPath = null;
                 }
             }
         }
-        if (MainActivity.REQUESTCODE_QrScanner == requestCode && (int)resultCode == -1)
+        if (MainActivity.REQUESTCODE_QrScanner == requestCode && resultCode == Result.Ok)
         {
             var scanneddata = data.GetStringExtra("scaneddata");
             if (!string.IsNullOrWhiteSpace(scanneddata) && scanneddata.StartsWith("http"))

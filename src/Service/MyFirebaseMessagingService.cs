@@ -24,9 +24,7 @@ namespace BrivaVel.Service
 			{
 				int intValue;
 
-				var parse = int.TryParse(value, out intValue);
-
-				if (parse == true)
+				if (int.TryParse(value, out intValue))
 				{
 					return intValue;
 				}
