@@ -163,7 +163,6 @@ namespace Plugin.Fingerprint.Abstractions
 	{
 		public bool Authenticated => Status == FingerprintAuthenticationResultStatus.Succeeded;
 		public FingerprintAuthenticationResultStatus Status { get; init; }
-		public string ErrorMessage { get; init; }
 	}
 }
 
