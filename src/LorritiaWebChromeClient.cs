@@ -33,7 +33,7 @@ public class LorritiaWebChromeClient : WebChromeClient
     {
         uploadCallback(FILECHOOSER_RESET, null);
         uploadCallback(FILECHOOSER_RESULTCODE, filePathCallback);
-        MainActivity.mUploadMessage9 = filePathCallback;
+        MainActivity.mPendingUploadMessage = filePathCallback;
 
         App._dir = activity.GetExternalFilesDir(Android.OS.Environment.DirectoryPictures);
         App._file = new Java.IO.File(App._dir, $"photo_{DateTime.Now:yyyyMMdd_HHmmss}.jpg");

@@ -49,7 +49,7 @@ public class MainActivity : AndroidX.AppCompat.App.AppCompatActivity
 
     public const int REQUESTCODE_QrScanner = 14;
     public const int REQUESTCODE_FileChooser = 15;
-    public static IValueCallback mUploadMessage9;
+    public static IValueCallback mPendingUploadMessage;
     private IValueCallback mUploadMessage;
     public static Android.Net.Uri mCameraPhotoPath = null;
 
@@ -519,18 +519,18 @@ public class MainActivity : AndroidX.AppCompat.App.AppCompatActivity
     {
         if (MainActivity.REQUESTCODE_FileChooser == requestCode && resultCode == Result.Ok)
         {
-            if (mUploadMessage == null) mUploadMessage = mUploadMessage9;
+            if (mUploadMessage == null) mUploadMessage = mPendingUploadMessage;
             if (mUploadMessage != null)
             {
                 if (data?.ClipData != null && data.ClipData.ItemCount > 0)
                 {
-                    var uriilst = new List<Android.Net.Uri>();
+                    var uriList = new List<Android.Net.Uri>();
                     for (int i = 0; i < data.ClipData.ItemCount; i++)
                     {
-                        var downitem = data.ClipData.GetItemAt(i);
-                        if (downitem.Uri != null) { uriilst.Add(downitem.Uri); }
+                        var item = data.ClipData.GetItemAt(i);
+                        if (item.Uri != null) { uriList.Add(item.Uri); }
                     }
-                    var uris = uriilst.ToArray();
+                    var uris = uriList.ToArray();
                     mUploadMessage.OnReceiveValue((Java.Lang.Object)uris);
                     mUploadMessage = null;
                     mCameraPhotoPath = null;
@@ -562,7 +562,7 @@ public class MainActivity : AndroidX.AppCompat.App.AppCompatActivity
         }
 
         mUploadMessage?.OnReceiveValue(null);
-        mUploadMessage9 = mUploadMessage = null;
+        mPendingUploadMessage = mUploadMessage = null;
     }
 
     // Back-Button handling

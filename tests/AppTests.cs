@@ -12,7 +12,7 @@ using Data = System.Collections.Generic.Dictionary<string, string>;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-// Each job as a person does it, against a tenant on this machine.
+// What a person does with the app, against a tenant on this machine.
 public class AppTests : IDisposable
 {
 	static readonly string[] AppUrls = [.. Constants.AppUrls, "127.0.0.1"];
