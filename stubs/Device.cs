@@ -139,7 +139,7 @@ public static class Device
 	}
 
 	public static void TapDialogButton() => Dialog.Positive(Dialog, new DialogClickEventArgs(-1));
-	public static void TouchSensor(bool accepted) => Sensor.SetResult(new() { Status = accepted ? FingerprintAuthenticationResultStatus.Succeeded : FingerprintAuthenticationResultStatus.Failed });
+	public static void TouchSensor(bool accepted) => Sensor.SetResult(new() { Authenticated = accepted });
 
 	public static void Broadcast(Intent intent) { foreach (var r in Receivers.ToArray().Where(r => r.Filter.Actions.Contains(intent.Action))) { r.Receiver.OnReceive(r.Context, intent); } }
 

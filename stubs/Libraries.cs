@@ -152,8 +152,6 @@ namespace Microsoft.Maui.Storage
 
 namespace Plugin.Fingerprint.Abstractions
 {
-	public enum FingerprintAuthenticationResultStatus { Succeeded = 1, Failed = 3 }
-
 	public record AuthenticationRequestConfiguration(string Title, string Reason)
 	{
 		public bool AllowAlternativeAuthentication { get; set; }
@@ -161,8 +159,7 @@ namespace Plugin.Fingerprint.Abstractions
 
 	public class FingerprintAuthenticationResult
 	{
-		public bool Authenticated => Status == FingerprintAuthenticationResultStatus.Succeeded;
-		public FingerprintAuthenticationResultStatus Status { get; init; }
+		public bool Authenticated { get; init; }
 	}
 }
 
